@@ -21,7 +21,7 @@ class Handler:
         return "250 OK"
 
     async def handle_DATA(self, server, session, envelope):
-        name = os.path.join(folder, "%d.eml" % (len(os.listdir(folder)) + 1))
+        name = os.path.join(folder, "%d.eml" % (1 + sum(n.endswith(".eml") for n in os.listdir(folder))))
         with open(name, "wb") as f:
             f.write(envelope.original_content)
         return "250 Message accepted"
