@@ -46,10 +46,10 @@ namespace Mailer
             //____________________-Read Registry Key ------------------
             try
             {
-                // Opened writable because the password is cleared and status values are written
-                // back.
-                nkey = nkey.OpenSubKey(@"Software\Norvarix\MailMsg", true);
-                Attach = nkey.GetValue("StatusTxt").ToString( );
+                // Opened writable, and created if missing, because the password is cleared and
+                // status values are written back.
+                nkey = nkey.CreateSubKey(@"Software\Norvarix\MailMsg");
+                Attach = nkey.GetValue("StatusTxt", "").ToString( );
                 Attach = nkey.GetValue("Attachment").ToString();
                 HtmlTxt = nkey.GetValue("HtmlTxt").ToString();
                 Pass =  nkey.GetValue("Pass").ToString();
@@ -77,28 +77,28 @@ namespace Mailer
             //_________________Build message ----------------
             MailMessage mail = new MailMessage();
             SmtpClient mclient = new SmtpClient(Smtp);
-            mail.From = new MailAddress(SenderAddr, SenderName);
-            foreach (var x in Reciver.Split(new String[] { ";" }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                mail.To.Add(x);
-            }
-            mail.Subject = Subj;
-            mail.Body =HtmlTxt;
-            mail.IsBodyHtml = true;
-            // An empty Attachment value means no attachment is sent.
-            if (Attach.Length > 0)
-            {
-                Attachment ann = new Attachment(Attach);
-                mail.Attachments.Add(ann);
-            }
-            mclient.Port = Port;
-            mclient.UseDefaultCredentials = false;
-            mclient.Credentials = new NetworkCredential(UserName, Pass);
-            mclient.DeliveryMethod = SmtpDeliveryMethod.Network;
-            mclient.EnableSsl = UseSsl;
-            
             try
             {
+                mail.From = new MailAddress(SenderAddr, SenderName);
+                foreach (var x in Reciver.Split(new String[] { ";" }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    mail.To.Add(x);
+                }
+                mail.Subject = Subj;
+                mail.Body =HtmlTxt;
+                mail.IsBodyHtml = true;
+                // An empty Attachment value means no attachment is sent.
+                if (Attach.Length > 0)
+                {
+                    Attachment ann = new Attachment(Attach);
+                    mail.Attachments.Add(ann);
+                }
+                mclient.Port = Port;
+                mclient.UseDefaultCredentials = false;
+                mclient.Credentials = new NetworkCredential(UserName, Pass);
+                mclient.DeliveryMethod = SmtpDeliveryMethod.Network;
+                mclient.EnableSsl = UseSsl;
+
                 // The catch order matters: SmtpFailedRecipientsException derives from
                 // SmtpException, so it has to come first to get code 57.
                 mclient.Send(mail);

@@ -16,8 +16,9 @@ namespace Mailer.Tests
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         readonly string mails = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
-        // Writes the settings as the calling program does, changed by `set` (a null value is left out),
-        // runs Mailer.exe against a fresh stand-in server and returns the key as the program left it.
+        // Writes the settings as the calling program does, changed by `set` (a null value is left out,
+        // a null `set` writes no key), runs Mailer.exe against a fresh stand-in server and returns the key
+        // as the program left it.
         RegistryKey Run(Dictionary<string, object> set)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -28,11 +29,12 @@ namespace Mailer.Tests
                 ["StatusTxt"] = "", ["Attachment"] = "", ["HtmlTxt"] = "<p>Hello</p>", ["Pass"] = "secret",
                 ["Reciver"] = "anna@example.org", ["SenderAddr"] = "office@example.org", ["SenderName"] = "Office",
                 ["Smtp"] = "127.0.0.1", ["Subj"] = "Report", ["UserName"] = "office", ["UseSsl"] = "False", ["Port"] = port };
-            foreach (var v in set) values[v.Key] = v.Value;
+            foreach (var v in set ?? new Dictionary<string, object>()) values[v.Key] = v.Value;
             Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
-            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
-                foreach (var v in values)
-                    if (v.Value != null) key.SetValue(v.Key, v.Value);
+            if (set != null)
+                using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
+                    foreach (var v in values)
+                        if (v.Value != null) key.SetValue(v.Key, v.Value);
             var stub = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs/smtp_server.py"));
             using (var server = Start("/usr/bin/python3", $"{stub} {port} {mails} office secret"))
             {
@@ -52,7 +54,7 @@ namespace Mailer.Tests
             var attachment = Path.Combine(mails, "invoice.txt");
             File.WriteAllText(attachment, "total 12");
             var key = Run(new Dictionary<string, object> {
-                ["Reciver"] = "anna@example.org;;ben@example.org;", ["Attachment"] = attachment });
+                ["Reciver"] = "anna@example.org;;ben@example.org;", ["Attachment"] = attachment, ["StatusTxt"] = null });
             Assert.Equal(0, key.GetValue("Status"));
             Assert.Equal("נשלח בהצלחה", key.GetValue("StatusTxt"));
             Assert.Equal("", key.GetValue("Pass"));
@@ -63,12 +65,15 @@ namespace Mailer.Tests
 
         [Theory]
         [InlineData("Subj", null, 99, "פרמטרים שגויים ברגיסטרי")]
+        [InlineData(null, null, 99, "פרמטרים שגויים ברגיסטרי")]
         [InlineData("Reciver", "anna@example.org;nobody@invalid", 57, "טעות בכתובת הנמען : 57")]
         [InlineData("UseSsl", "True", 58, "טעות של שרת הדואר : 58")]
         [InlineData("Smtp", "", 59, "טעות בזמן משלטח הדואר : 59")]
+        [InlineData("Attachment", "/nonexistent/invoice.txt", 59, "טעות בזמן משלטח הדואר : 59")]
+        [InlineData("Port", null, 59, "טעות בזמן משלטח הדואר : 59")]
         public void ReportsFailureInStatus(string name, string value, int status, string text)
         {
-            var key = Run(new Dictionary<string, object> { [name] = value });
+            var key = Run(name == null ? null : new Dictionary<string, object> { [name] = value });
             Assert.Equal(status, key.GetValue("Status"));
             Assert.Equal(text, key.GetValue("StatusTxt"));
             Assert.Empty(Directory.GetFiles(mails, "*.eml"));
