@@ -29,12 +29,14 @@ namespace Mailer.Tests
                 ["StatusTxt"] = "", ["Attachment"] = "", ["HtmlTxt"] = "<p>Hello</p>", ["Pass"] = "secret",
                 ["Reciver"] = "anna@example.org", ["SenderAddr"] = "office@example.org", ["SenderName"] = "Office",
                 ["Smtp"] = "127.0.0.1", ["Subj"] = "Report", ["UserName"] = "office", ["UseSsl"] = "False", ["Port"] = port };
-            foreach (var v in set ?? new Dictionary<string, object>()) values[v.Key] = v.Value;
             Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
             if (set != null)
+            {
+                foreach (var v in set) values[v.Key] = v.Value;
                 using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
                     foreach (var v in values)
                         if (v.Value != null) key.SetValue(v.Key, v.Value);
+            }
             var stub = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs/smtp_server.py"));
             using (var server = Start("/usr/bin/python3", $"{stub} {port} {mails} office secret"))
             {
