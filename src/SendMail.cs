@@ -49,7 +49,6 @@ namespace Mailer
                 // Opened writable, and created if missing, because the password is cleared and
                 // status values are written back.
                 nkey = nkey.CreateSubKey(@"Software\Norvarix\MailMsg");
-                Attach = nkey.GetValue("StatusTxt", "").ToString( );
                 Attach = nkey.GetValue("Attachment").ToString();
                 HtmlTxt = nkey.GetValue("HtmlTxt").ToString();
                 Pass =  nkey.GetValue("Pass").ToString();
