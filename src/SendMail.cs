@@ -89,8 +89,7 @@ namespace Mailer
                 // An empty Attachment value means no attachment is sent.
                 if (Attach.Length > 0)
                 {
-                    Attachment ann = new Attachment(Attach);
-                    mail.Attachments.Add(ann);
+                    mail.Attachments.Add(new Attachment(Attach));
                 }
                 mclient.Port = Port;
                 mclient.UseDefaultCredentials = false;
