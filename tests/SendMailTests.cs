@@ -26,7 +26,7 @@ namespace Mailer.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var values = new Dictionary<string, object> {
-                ["StatusTxt"] = "", ["Attachment"] = "", ["HtmlTxt"] = "<p>Hello</p>", ["Pass"] = "secret",
+                ["Attachment"] = "", ["HtmlTxt"] = "<p>Hello</p>", ["Pass"] = "secret",
                 ["Reciver"] = "anna@example.org", ["SenderAddr"] = "office@example.org", ["SenderName"] = "Office",
                 ["Smtp"] = "127.0.0.1", ["Subj"] = "Report", ["UserName"] = "office", ["UseSsl"] = "False", ["Port"] = port };
             Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
@@ -56,7 +56,7 @@ namespace Mailer.Tests
             var attachment = Path.Combine(mails, "invoice.txt");
             File.WriteAllText(attachment, "total 12");
             var key = Run(new Dictionary<string, object> {
-                ["Reciver"] = "anna@example.org;;ben@example.org;", ["Attachment"] = attachment, ["StatusTxt"] = null });
+                ["Reciver"] = "anna@example.org;;ben@example.org;", ["Attachment"] = attachment });
             Assert.Equal(0, key.GetValue("Status"));
             Assert.Equal("נשלח בהצלחה", key.GetValue("StatusTxt"));
             Assert.Equal("", key.GetValue("Pass"));
